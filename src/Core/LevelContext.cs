@@ -48,7 +48,7 @@ namespace CustomTimer.Core
             // result is 600.
             string stageName = LevelContext.CurrentLevelName;
 
-            int finalTime = CustomTimer.Config.TimerConfigValues.BaseInitialTime;
+            int finalTime = global::CustomTimer.Config.TimerConfigValues.BaseInitialTime;
 
             int playerBonus = 0;
             int stageBonusOnly = 0;
@@ -72,20 +72,20 @@ namespace CustomTimer.Core
             // bonuses is added; unmatched or empty names take StageBonus_Other.
             int categoryBonus = category switch
             {
-                StageCategory.Museum => CustomTimer.Config.TimerConfigValues.StageBonus_Museum,
-                StageCategory.Manor => CustomTimer.Config.TimerConfigValues.StageBonus_Manor,
-                StageCategory.Arctic => CustomTimer.Config.TimerConfigValues.StageBonus_Arctic,
-                StageCategory.Wizard => CustomTimer.Config.TimerConfigValues.StageBonus_Wizard,
-                _ => CustomTimer.Config.TimerConfigValues.StageBonus_Other
+                StageCategory.Museum => global::CustomTimer.Config.TimerConfigValues.StageBonus_Museum,
+                StageCategory.Manor => global::CustomTimer.Config.TimerConfigValues.StageBonus_Manor,
+                StageCategory.Arctic => global::CustomTimer.Config.TimerConfigValues.StageBonus_Arctic,
+                StageCategory.Wizard => global::CustomTimer.Config.TimerConfigValues.StageBonus_Wizard,
+                _ => global::CustomTimer.Config.TimerConfigValues.StageBonus_Other
             };
 
             stageBonusOnly = categoryBonus;
 
             // ===== Player scaling =====
-            if (CustomTimer.Config.TimerConfigValues.EnablePlayerScaling)
+            if (global::CustomTimer.Config.TimerConfigValues.EnablePlayerScaling)
             {
-                int threshold = CustomTimer.Config.TimerConfigValues.PlayerScalingThreshold;
-                int secondsPerPlayer = CustomTimer.Config.TimerConfigValues.PlayerScalingSecondsPerPlayer;
+                int threshold = global::CustomTimer.Config.TimerConfigValues.PlayerScalingThreshold;
+                int secondsPerPlayer = global::CustomTimer.Config.TimerConfigValues.PlayerScalingSecondsPerPlayer;
 
                 // The player count is taken at the moment Calculate runs.
                 int playerCount = SemiFunc.PlayerGetAll().Count;
@@ -100,7 +100,7 @@ namespace CustomTimer.Core
             finalTime += stageBonusOnly + stageOverrideBonus + playerBonus;
 
             TimerLog.Debug(
-                $"[Timer] InitialTime = Base({CustomTimer.Config.TimerConfigValues.BaseInitialTime})" +
+                $"[Timer] InitialTime = Base({(global::CustomTimer.Config.TimerConfigValues.BaseInitialTime)})" +
                 $" + Stage({stageBonusOnly})" +
                 $" + Override({stageOverrideBonus})" +
                 $" + Player({playerBonus})" +
@@ -111,9 +111,9 @@ namespace CustomTimer.Core
 
             // The cap only lowers the sum; it never raises a smaller start time up to
             // MaxTimeSeconds.
-            if (CustomTimer.Config.TimerConfigValues.EnableTimeCap)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTimeCap)
             {
-                finalTime = Mathf.Min(uncappedInitial, CustomTimer.Config.TimerConfigValues.MaxTimeSeconds);
+                finalTime = Mathf.Min(uncappedInitial, global::CustomTimer.Config.TimerConfigValues.MaxTimeSeconds);
 
                 if (finalTime != uncappedInitial)
                 {
@@ -199,7 +199,7 @@ namespace CustomTimer.Core
 
             _cache = new Dictionary<string, int>();
 
-            string raw = CustomTimer.Config.TimerConfigValues.StageTimeOverrides;
+            string raw = global::CustomTimer.Config.TimerConfigValues.StageTimeOverrides;
             if (string.IsNullOrWhiteSpace(raw))
                 return;
 
@@ -267,12 +267,12 @@ namespace CustomTimer.Core
 
             // Assigning Value updates the entry in memory, and Save writes the config file so that
             // the overrides survive a restart.
-            CustomTimer.Config.TimerConfig.StageTimeOverrides.Value = sb.ToString();
-            CustomTimer.Config.TimerConfig.StageTimeOverrides.ConfigFile.Save();
+            global::CustomTimer.Config.TimerConfig.StageTimeOverrides.Value = sb.ToString();
+            global::CustomTimer.Config.TimerConfig.StageTimeOverrides.ConfigFile.Save();
 
             TimerLog.Debug(
                 "[Timer] StageTimeOverrides saved: " +
-                CustomTimer.Config.TimerConfig.StageTimeOverrides.Value);
+                global::CustomTimer.Config.TimerConfig.StageTimeOverrides.Value);
         }
     }
 }

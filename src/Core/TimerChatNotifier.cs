@@ -106,7 +106,7 @@ namespace CustomTimer.Core
 
         private void SendChatToPlayers(string englishMessage, string japaneseMessage, bool aliveOnly, string forcedLocale = null)
         {
-            if (!CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (!global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
                 return;
 
             if (!GameDirector.instance)
@@ -153,7 +153,7 @@ namespace CustomTimer.Core
 
         private void SendTruckMessage(string message)
         {
-            if (!CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (!global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
                 return;
 
             if (TruckScreenText.instance == null)
@@ -173,7 +173,7 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
                 // The truck screen gets the formatted clock text, while chat gets the spoken-style
                 // text; the Japanese chat variant passes true as the second formatting argument.
@@ -182,7 +182,7 @@ namespace CustomTimer.Core
                 SendTruckMessage(message);
             }
 
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer started with {TimerTextFormatter.FormatTimeForTTS(startTime)}",
@@ -195,14 +195,14 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
                 // Neither the truck text nor the chat text carries a time value.
                 string message = "[TIMER] Timer paused";
                 SendTruckMessage(message);
             }
 
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     "Timer paused",
@@ -215,14 +215,14 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
                 var timeText = TimerTextFormatter.FormatTime(time, force2Digits: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }
 
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer resumed with {TimerTextFormatter.FormatTimeForTTS(time)}",
@@ -235,13 +235,13 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
                 string message = "[TIMER] Time up";
                 SendTruckMessage(message);
             }
 
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
             {
                 // Sent with a forced en-US locale and no Japanese text, so every player gets the
                 // same English line whatever the TTS locale.
@@ -255,7 +255,7 @@ namespace CustomTimer.Core
         /// <param name="currentTime"></param>
         private void HandleCountdown(float currentTime)
         {
-            if (!CustomTimer.Config.TimerConfigValues.EnableChatCountdown)
+            if (!global::CustomTimer.Config.TimerConfigValues.EnableChatCountdown)
                 return;
 
             // Above 10 s the last-second marker is reset, so if added time lifts the timer over 10
@@ -299,7 +299,7 @@ namespace CustomTimer.Core
             // is not parsed again.
             _thresholds = new HashSet<int>();
 
-            string raw = CustomTimer.Config.TimerConfigValues.ChatNotifyThresholdSeconds;
+            string raw = global::CustomTimer.Config.TimerConfigValues.ChatNotifyThresholdSeconds;
             if (string.IsNullOrWhiteSpace(raw))
                 return;
 
@@ -333,7 +333,7 @@ namespace CustomTimer.Core
 
             // While the cooldown runs, the whole check is skipped, so a threshold crossed during
             // it is lost rather than delayed.
-            if (Time.time - _lastThresholdNotifyTime < CustomTimer.Config.TimerConfigValues.ChatNotifyCooldownSeconds)
+            if (Time.time - _lastThresholdNotifyTime < global::CustomTimer.Config.TimerConfigValues.ChatNotifyCooldownSeconds)
                 return;
 
             int targetThreshold = -1;
@@ -362,8 +362,8 @@ namespace CustomTimer.Core
             string truckMessage = $"[TIMER] Time: {timeText}";
             string message = targetThreshold.ToString();
 
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
-                CustomTimer.Config.TimerConfigValues.EnableChatThreshold)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
+                global::CustomTimer.Config.TimerConfigValues.EnableChatThreshold)
             {
                 SendChatToAllPlayers(message);
             }
@@ -380,7 +380,7 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
                 var timeText = TimerTextFormatter.FormatTime(newTime, force2Digits: false);
                 string message = $"[TIMER] Time: {timeText}";
@@ -389,8 +389,8 @@ namespace CustomTimer.Core
 
             // Bonus chat needs both the general chat switch and the bonus switch; the truck line
             // needs only the truck switch.
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
-                CustomTimer.Config.TimerConfigValues.EnableChatBonusNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
+                global::CustomTimer.Config.TimerConfigValues.EnableChatBonusNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer {TimerTextFormatter.FormatTimeForTTS(newTime)}",
@@ -408,7 +408,7 @@ namespace CustomTimer.Core
 
             // Survivor notices go to chat only, and only to players whose deadSet is false; no
             // truck screen message is sent.
-            if (CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAlivePlayers(
                     $"You survived. {TimerTextFormatter.FormatTimeForTTS(newTime)}",
