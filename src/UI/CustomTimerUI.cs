@@ -118,8 +118,8 @@ namespace CustomTimer.UI
             // Negative time is shown as zero.
             float time = Mathf.Max(0f, timerManager.CurrentTime);
 
-            // Skips rebuilding the string when the change is under 10 ms.
-            if (Mathf.Abs(time - lastTime) < 0.01f)
+            // Skips rebuilding the string when the change is under 10 ms, except while paused.
+            if (Mathf.Abs(time - lastTime) < 0.01f && !timerManager.IsPaused)
                 return;
 
             lastTime = time;
