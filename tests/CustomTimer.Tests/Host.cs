@@ -66,17 +66,20 @@ namespace CustomTimer.Tests
         /// <summary>
         /// Loads the level and starts the timer with the first Active extraction point.
         /// </summary>
-        public static void StartRound(string level = "Manor Level")
+        public static string StartRound(string level = "Manor Level")
         {
             Game.LoadLevel(level);
             Game.Wait(0.1f);
-            Extract(0, ExtractionPoint.State.Active);
+            return Extract(0, ExtractionPoint.State.Active);
         }
 
-        public static void Extract(int point, ExtractionPoint.State state)
+        /// <summary>
+        /// Moves an extraction point to the state and returns what was printed meanwhile.
+        /// </summary>
+        public static string Extract(int point, ExtractionPoint.State state)
         {
             RoundDirector.instance.extractionPoints[point].StateSet(state);
-            Game.Wait(0.1f);
+            return Wait(0.1f);
         }
 
         public static void Chat(string message)
@@ -98,6 +101,14 @@ namespace CustomTimer.Tests
         public static string[] Lines(string text, string prefix)
         {
             return text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
+        }
+
+        /// <summary>
+        /// The chat lines that the players received, without the player and locale.
+        /// </summary>
+        public static string[] Received(string text, string player = "Player 1")
+        {
+            return Lines(text, $"[Chat] {player} (").Select(l => l.Substring(l.IndexOf("): ") + 3)).ToArray();
         }
 
         /// <summary>
