@@ -15,8 +15,7 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient
+        Others
     }
 
     [AttributeUsage(AttributeTargets.Method)]

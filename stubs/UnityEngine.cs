@@ -17,7 +17,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
