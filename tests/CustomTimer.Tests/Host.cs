@@ -37,11 +37,10 @@ namespace CustomTimer.Tests
                 File.WriteAllText(ConfigPath, settings);
             }
 
-            // A new start of the game: the world, the patches and the caches that live for the
-            // whole process are cleared, and the clock moves on past every cooldown.
+            // A new start of the game: the world and the caches that live for the whole process
+            // are cleared, and the clock moves on past every cooldown.
             Engine.Clear();
             Engine.RunFrame(60f);
-            new Harmony(Guid).UnpatchAll(Guid);
             Traverse.Create(typeof(StageOverrideResolver)).Field("_cache").SetValue(null);
             Traverse.Create(TimerChatNotifier.Instance).Field("_thresholds").SetValue(null);
             SetMode(mode);
@@ -51,6 +50,9 @@ namespace CustomTimer.Tests
             Game.SetPlayers(players);
         }
 
+        /// <summary>
+        /// Takes the last load's patches off first, so that each patch runs once.
+        /// </summary>
         public static void LoadPlugin()
         {
             new Harmony(Guid).UnpatchAll(Guid);
