@@ -81,6 +81,8 @@ internal class TimerManager
         }
 
         _authoritativeTime = Mathf.Max(0, initialSeconds);
+        // Initialize runs only on the host or in single player, which count their own clock.
+        _isRemote = false;
         IsActive = true;
         IsPaused = false;
         TimerLog.Debug($"[Timer] Initialized: {_authoritativeTime}s");

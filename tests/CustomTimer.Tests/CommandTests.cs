@@ -75,7 +75,7 @@ namespace CustomTimer.Tests
         }
 
         [Fact]
-        public void ClientFollowsTheHostsSyncAndPause()
+        public void ClientFollowsTheHostsSyncAndPauseUntilItHostsARound()
         {
             Host.Start(mode: "client");
             Game.LoadLevel("Manor Level");
@@ -90,6 +90,10 @@ namespace CustomTimer.Tests
             Game.Wait(1);
             Assert.Contains("<color=#888888><b>02:00.000</b>", Host.Hud());
             Assert.DoesNotContain("[Photon]", Host.Output);
+
+            // A later round that it hosts runs on its own clock, not on the last sync.
+            Host.SetMode("host");
+            Assert.Contains("[Truck] [TIMER] Start: 11:00", Host.StartRound());
         }
 
         [Fact]
