@@ -340,13 +340,13 @@ namespace CustomTimer.Config
             string key = stageName.ToLowerInvariant();
 
             // This is a copy of the parsed overrides, so the cache changes only when WriteBack
-            // installs the edited dictionary.
+            // rebuilds it from the edited dictionary.
             var dict = StageOverrideResolver.GetAllOverridesMutable();
             // Indexer assignment adds a new stage or replaces an existing value, so a second call
             // with the same name keeps the latest seconds.
             dict[key] = seconds;
 
-            // WriteBack makes this dictionary the new cache, rewrites the StageTimeOverrides
+            // WriteBack rebuilds the cache from this dictionary, rewrites the StageTimeOverrides
             // string and saves the config file. The change therefore applies to the next
             // InitialTimeCalculator run and persists.
             StageOverrideResolver.WriteBack(dict);

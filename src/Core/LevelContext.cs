@@ -241,14 +241,14 @@ namespace CustomTimer.Core
         // =========================
         public static void WriteBack(Dictionary<string, int> dict)
         {
-            // The passed dictionary itself becomes the cache, and null is replaced with an empty
-            // one. Keys are trimmed and lowercased only in the saved string, not in the cache.
-            _cache = dict ?? new Dictionary<string, int>();
+            // The cache is rebuilt from the passed dictionary, and null counts as empty. Keys are
+            // trimmed and lowercased in the cache as in the saved string, as EnsureParsed does.
+            _cache = new Dictionary<string, int>();
 
             // Dictionary → 文字列化
             var sb = new System.Text.StringBuilder();
 
-            foreach (var kvp in _cache)
+            foreach (var kvp in dict ?? new Dictionary<string, int>())
             {
                 if (sb.Length > 0)
                     sb.Append(",");
@@ -260,6 +260,7 @@ namespace CustomTimer.Core
                 if (string.IsNullOrEmpty(key))
                     continue;
 
+                _cache[key] = kvp.Value;
                 sb.Append(key);
                 sb.Append(":");
                 sb.Append(kvp.Value);

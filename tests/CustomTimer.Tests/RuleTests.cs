@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.IO;
 using CustomTimer.Core;
 using Xunit;
 
@@ -22,6 +24,18 @@ namespace CustomTimer.Tests
             Game.LoadLevel(level);
 
             Assert.Equal(expected, InitialTimeCalculator.Calculate());
+        }
+
+        [Fact]
+        public void WrittenBackOverridesMatchBeforeTheSettingsAreReadAgain()
+        {
+            Host.Start(players: 6);
+            Game.LoadLevel("Old Factory");
+
+            StageOverrideResolver.WriteBack(new Dictionary<string, int> { [" Factory "] = 45 });
+
+            Assert.Equal(645, InitialTimeCalculator.Calculate());
+            Assert.Contains("StageTimeOverrides = factory:45", File.ReadAllText(Host.ConfigPath));
         }
 
         [Theory]
