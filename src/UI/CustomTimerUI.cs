@@ -3,7 +3,7 @@
  * assets, finds the text component, fills SemiUI's fields, borrows the emoji sprite asset so the
  * clock icon renders, then hides itself and marks itself ready. Each frame it shows or hides
  * itself by timer state, the HUD config and the stats screen, and rebuilds the text only when the
- * time has moved. A time-up event writes zeros directly.
+ * time has moved, while paused, or after it was hidden. A time-up event writes zeros directly.
  */
 using TMPro;
 using UnityEngine;
@@ -108,6 +108,8 @@ namespace CustomTimer.UI
             if (!timerActive || !Config.TimerConfigValues.EnableHUD || hideForStats)
             {
                 text.text = "";
+                // The cleared text is rebuilt when shown again, even if the time has not moved.
+                lastTime = -1f;
                 Hide();
                 return;
             }
