@@ -177,7 +177,7 @@ namespace CustomTimer.Core
             {
                 // The truck screen gets the formatted clock text, while chat gets the spoken-style
                 // text; the Japanese chat variant passes true as the second formatting argument.
-                var timeText = TimerTextFormatter.FormatTime(startTime, force2Digits: false);
+                var timeText = TimerTextFormatter.FormatTime(startTime, showMilliseconds: false);
                 string message = $"[TIMER] Start: {timeText}";
                 SendTruckMessage(message);
             }
@@ -217,7 +217,7 @@ namespace CustomTimer.Core
 
             if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
-                var timeText = TimerTextFormatter.FormatTime(time, force2Digits: false);
+                var timeText = TimerTextFormatter.FormatTime(time, showMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }
@@ -280,7 +280,7 @@ namespace CustomTimer.Core
             _lastCountdownSecond = sec;
             string message = sec.ToString();
             // The truck line shows the exact remaining time, not the rounded second used in chat.
-            var timeText = TimerTextFormatter.FormatTime(currentTime, force2Digits: false);
+            var timeText = TimerTextFormatter.FormatTime(currentTime, showMilliseconds: false);
             string truckMessage = $"[TIMER] Time: {timeText}";
 
             SendChatToAllPlayers(message);
@@ -358,7 +358,7 @@ namespace CustomTimer.Core
             _lastThresholdNotifyTime = Time.time;
 
             // The truck shows the threshold value rather than the exact current time.
-            var timeText = TimerTextFormatter.FormatTime(targetThreshold, force2Digits: false);
+            var timeText = TimerTextFormatter.FormatTime(targetThreshold, showMilliseconds: false);
             string truckMessage = $"[TIMER] Time: {timeText}";
             string message = targetThreshold.ToString();
 
@@ -382,7 +382,7 @@ namespace CustomTimer.Core
 
             if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
             {
-                var timeText = TimerTextFormatter.FormatTime(newTime, force2Digits: false);
+                var timeText = TimerTextFormatter.FormatTime(newTime, showMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }

@@ -66,9 +66,9 @@ namespace CustomTimer.Tests
         [InlineData(125.6789f, true, "02:05.678")]
         [InlineData(125.6789f, false, "02:05")]
         [InlineData(-3f, true, "00:00.000")]
-        public void ClockText(float seconds, bool force2Digits, string expected)
+        public void ClockText(float seconds, bool showMilliseconds, string expected)
         {
-            Assert.Equal(expected, TimerTextFormatter.FormatTime(seconds, force2Digits));
+            Assert.Equal(expected, TimerTextFormatter.FormatTime(seconds, showMilliseconds));
         }
 
         [Theory]
