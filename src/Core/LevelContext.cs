@@ -6,6 +6,7 @@
  * has to run before Calculate; otherwise the previous or empty name is used, and an empty name
  * gets only the Other bonus with no override.
  */
+using CustomTimer.Config;
 using CustomTimer.Core;
 using System;
 using System.Collections.Generic;
@@ -48,7 +49,7 @@ namespace CustomTimer.Core
             // result is 600.
             string stageName = LevelContext.CurrentLevelName;
 
-            int finalTime = global::CustomTimer.Config.TimerConfigValues.BaseInitialTime;
+            int finalTime = TimerConfigValues.BaseInitialTime;
 
             int playerBonus = 0;
             int stageBonusOnly = 0;
@@ -72,20 +73,20 @@ namespace CustomTimer.Core
             // bonuses is added; unmatched or empty names take StageBonus_Other.
             int categoryBonus = category switch
             {
-                StageCategory.Museum => global::CustomTimer.Config.TimerConfigValues.StageBonus_Museum,
-                StageCategory.Manor => global::CustomTimer.Config.TimerConfigValues.StageBonus_Manor,
-                StageCategory.Arctic => global::CustomTimer.Config.TimerConfigValues.StageBonus_Arctic,
-                StageCategory.Wizard => global::CustomTimer.Config.TimerConfigValues.StageBonus_Wizard,
-                _ => global::CustomTimer.Config.TimerConfigValues.StageBonus_Other
+                StageCategory.Museum => TimerConfigValues.StageBonus_Museum,
+                StageCategory.Manor => TimerConfigValues.StageBonus_Manor,
+                StageCategory.Arctic => TimerConfigValues.StageBonus_Arctic,
+                StageCategory.Wizard => TimerConfigValues.StageBonus_Wizard,
+                _ => TimerConfigValues.StageBonus_Other
             };
 
             stageBonusOnly = categoryBonus;
 
             // ===== Player scaling =====
-            if (global::CustomTimer.Config.TimerConfigValues.EnablePlayerScaling)
+            if (TimerConfigValues.EnablePlayerScaling)
             {
-                int threshold = global::CustomTimer.Config.TimerConfigValues.PlayerScalingThreshold;
-                int secondsPerPlayer = global::CustomTimer.Config.TimerConfigValues.PlayerScalingSecondsPerPlayer;
+                int threshold = TimerConfigValues.PlayerScalingThreshold;
+                int secondsPerPlayer = TimerConfigValues.PlayerScalingSecondsPerPlayer;
 
                 // The player count is taken at the moment Calculate runs.
                 int playerCount = SemiFunc.PlayerGetAll().Count;
@@ -100,7 +101,7 @@ namespace CustomTimer.Core
             finalTime += stageBonusOnly + stageOverrideBonus + playerBonus;
 
             TimerLog.Debug(
-                $"[Timer] InitialTime = Base({(global::CustomTimer.Config.TimerConfigValues.BaseInitialTime)})" +
+                $"[Timer] InitialTime = Base({TimerConfigValues.BaseInitialTime})" +
                 $" + Stage({stageBonusOnly})" +
                 $" + Override({stageOverrideBonus})" +
                 $" + Player({playerBonus})" +
@@ -111,9 +112,9 @@ namespace CustomTimer.Core
 
             // The cap only lowers the sum; it never raises a smaller start time up to
             // MaxTimeSeconds.
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTimeCap)
+            if (TimerConfigValues.EnableTimeCap)
             {
-                finalTime = Mathf.Min(uncappedInitial, global::CustomTimer.Config.TimerConfigValues.MaxTimeSeconds);
+                finalTime = Mathf.Min(uncappedInitial, TimerConfigValues.MaxTimeSeconds);
 
                 if (finalTime != uncappedInitial)
                 {
@@ -199,7 +200,7 @@ namespace CustomTimer.Core
 
             _cache = new Dictionary<string, int>();
 
-            string raw = global::CustomTimer.Config.TimerConfigValues.StageTimeOverrides;
+            string raw = TimerConfigValues.StageTimeOverrides;
             if (string.IsNullOrWhiteSpace(raw))
                 return;
 
@@ -268,12 +269,12 @@ namespace CustomTimer.Core
 
             // Assigning Value updates the entry in memory, and Save writes the config file so that
             // the overrides survive a restart.
-            global::CustomTimer.Config.TimerConfig.StageTimeOverrides.Value = sb.ToString();
-            global::CustomTimer.Config.TimerConfig.StageTimeOverrides.ConfigFile.Save();
+            TimerConfig.StageTimeOverrides.Value = sb.ToString();
+            TimerConfig.StageTimeOverrides.ConfigFile.Save();
 
             TimerLog.Debug(
                 "[Timer] StageTimeOverrides saved: " +
-                global::CustomTimer.Config.TimerConfig.StageTimeOverrides.Value);
+                TimerConfig.StageTimeOverrides.Value);
         }
     }
 }

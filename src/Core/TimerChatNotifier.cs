@@ -6,6 +6,7 @@
  * SendChatToPlayers, which picks English or Japanese text from the TTS locale and sends to each
  * player separately; truck text goes through SendTruckMessage.
  */
+using CustomTimer.Config;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -106,7 +107,7 @@ namespace CustomTimer.Core
 
         private void SendChatToPlayers(string englishMessage, string japaneseMessage, bool aliveOnly, string forcedLocale = null)
         {
-            if (!global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (!TimerConfigValues.EnableChatNotify)
                 return;
 
             if (!GameDirector.instance)
@@ -153,7 +154,7 @@ namespace CustomTimer.Core
 
         private void SendTruckMessage(string message)
         {
-            if (!global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (!TimerConfigValues.EnableTruckNotify)
                 return;
 
             if (TruckScreenText.instance == null)
@@ -173,7 +174,7 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (TimerConfigValues.EnableTruckNotify)
             {
                 // The truck screen gets the formatted clock text, while chat gets the spoken-style
                 // text; the Japanese chat variant passes true as the second formatting argument.
@@ -182,7 +183,7 @@ namespace CustomTimer.Core
                 SendTruckMessage(message);
             }
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer started with {TimerTextFormatter.FormatTimeForTTS(startTime)}",
@@ -195,14 +196,14 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (TimerConfigValues.EnableTruckNotify)
             {
                 // Neither the truck text nor the chat text carries a time value.
                 string message = "[TIMER] Timer paused";
                 SendTruckMessage(message);
             }
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     "Timer paused",
@@ -215,14 +216,14 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (TimerConfigValues.EnableTruckNotify)
             {
                 var timeText = TimerTextFormatter.FormatTime(time, showMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer resumed with {TimerTextFormatter.FormatTimeForTTS(time)}",
@@ -235,13 +236,13 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (TimerConfigValues.EnableTruckNotify)
             {
                 string message = "[TIMER] Time up";
                 SendTruckMessage(message);
             }
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (TimerConfigValues.EnableChatNotify)
             {
                 // Sent with a forced en-US locale and no Japanese text, so every player gets the
                 // same English line whatever the TTS locale.
@@ -255,7 +256,7 @@ namespace CustomTimer.Core
         /// <param name="currentTime"></param>
         private void HandleCountdown(float currentTime)
         {
-            if (!global::CustomTimer.Config.TimerConfigValues.EnableChatCountdown)
+            if (!TimerConfigValues.EnableChatCountdown)
                 return;
 
             // Above 10 s the last-second marker is reset, so if added time lifts the timer over 10
@@ -299,7 +300,7 @@ namespace CustomTimer.Core
             // is not parsed again.
             _thresholds = new HashSet<int>();
 
-            string raw = global::CustomTimer.Config.TimerConfigValues.ChatNotifyThresholdSeconds;
+            string raw = TimerConfigValues.ChatNotifyThresholdSeconds;
             if (string.IsNullOrWhiteSpace(raw))
                 return;
 
@@ -333,7 +334,7 @@ namespace CustomTimer.Core
 
             // While the cooldown runs, the whole check is skipped, so a threshold crossed during
             // it is lost rather than delayed.
-            if (Time.time - _lastThresholdNotifyTime < global::CustomTimer.Config.TimerConfigValues.ChatNotifyCooldownSeconds)
+            if (Time.time - _lastThresholdNotifyTime < TimerConfigValues.ChatNotifyCooldownSeconds)
                 return;
 
             int targetThreshold = -1;
@@ -362,8 +363,8 @@ namespace CustomTimer.Core
             string truckMessage = $"[TIMER] Time: {timeText}";
             string message = targetThreshold.ToString();
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
-                global::CustomTimer.Config.TimerConfigValues.EnableChatThreshold)
+            if (TimerConfigValues.EnableChatNotify &&
+                TimerConfigValues.EnableChatThreshold)
             {
                 SendChatToAllPlayers(message);
             }
@@ -380,7 +381,7 @@ namespace CustomTimer.Core
             if (!SemiFunc.IsMasterClient())
                 return;
 
-            if (global::CustomTimer.Config.TimerConfigValues.EnableTruckNotify)
+            if (TimerConfigValues.EnableTruckNotify)
             {
                 var timeText = TimerTextFormatter.FormatTime(newTime, showMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
@@ -389,8 +390,8 @@ namespace CustomTimer.Core
 
             // Bonus chat needs both the general chat switch and the bonus switch; the truck line
             // needs only the truck switch.
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify &&
-                global::CustomTimer.Config.TimerConfigValues.EnableChatBonusNotify)
+            if (TimerConfigValues.EnableChatNotify &&
+                TimerConfigValues.EnableChatBonusNotify)
             {
                 SendChatToAllPlayers(
                     $"Timer {TimerTextFormatter.FormatTimeForTTS(newTime)}",
@@ -408,7 +409,7 @@ namespace CustomTimer.Core
 
             // Survivor notices go to chat only, and only to players whose deadSet is false; no
             // truck screen message is sent.
-            if (global::CustomTimer.Config.TimerConfigValues.EnableChatNotify)
+            if (TimerConfigValues.EnableChatNotify)
             {
                 SendChatToAlivePlayers(
                     $"You survived. {TimerTextFormatter.FormatTimeForTTS(newTime)}",
