@@ -71,7 +71,7 @@ namespace CustomTimer.Core
 
             // Every name resolves to exactly one category, so exactly one of the five stage
             // bonuses is added; unmatched or empty names take StageBonus_Other.
-            int categoryBonus = category switch
+            stageBonusOnly = category switch
             {
                 StageCategory.Museum => TimerConfigValues.StageBonus_Museum,
                 StageCategory.Manor => TimerConfigValues.StageBonus_Manor,
@@ -79,8 +79,6 @@ namespace CustomTimer.Core
                 StageCategory.Wizard => TimerConfigValues.StageBonus_Wizard,
                 _ => TimerConfigValues.StageBonus_Other
             };
-
-            stageBonusOnly = categoryBonus;
 
             // ===== Player scaling =====
             if (TimerConfigValues.EnablePlayerScaling)

@@ -57,9 +57,8 @@ internal static class TimeUpExecutor
         {
             if (player == null || player.deadSet) continue;
 
-            var finalHeal = player.finalHeal;
             // Players with finalHeal set are left alive. All others die.
-            if (!finalHeal) player.PlayerDeath(-1);
+            if (!player.finalHeal) player.PlayerDeath(-1);
         }
     }
 
