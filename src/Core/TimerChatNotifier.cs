@@ -178,7 +178,7 @@ namespace CustomTimer.Core
             {
                 // The truck screen gets the formatted clock text, while chat gets the spoken-style
                 // text; the Japanese chat variant passes true as the second formatting argument.
-                var timeText = TimerTextFormatter.FormatTime(startTime, showMilliseconds: false);
+                var timeText = TimerTextFormatter.FormatTime(startTime, withMilliseconds: false);
                 string message = $"[TIMER] Start: {timeText}";
                 SendTruckMessage(message);
             }
@@ -218,7 +218,7 @@ namespace CustomTimer.Core
 
             if (TimerConfigValues.EnableTruckNotify)
             {
-                var timeText = TimerTextFormatter.FormatTime(time, showMilliseconds: false);
+                var timeText = TimerTextFormatter.FormatTime(time, withMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }
@@ -281,7 +281,7 @@ namespace CustomTimer.Core
             _lastCountdownSecond = sec;
             string message = sec.ToString();
             // The truck line shows the exact remaining time, not the rounded second used in chat.
-            var timeText = TimerTextFormatter.FormatTime(currentTime, showMilliseconds: false);
+            var timeText = TimerTextFormatter.FormatTime(currentTime, withMilliseconds: false);
             string truckMessage = $"[TIMER] Time: {timeText}";
 
             SendChatToAllPlayers(message);
@@ -359,7 +359,7 @@ namespace CustomTimer.Core
             _lastThresholdNotifyTime = Time.time;
 
             // The truck shows the threshold value rather than the exact current time.
-            var timeText = TimerTextFormatter.FormatTime(targetThreshold, showMilliseconds: false);
+            var timeText = TimerTextFormatter.FormatTime(targetThreshold, withMilliseconds: false);
             string truckMessage = $"[TIMER] Time: {timeText}";
             string message = targetThreshold.ToString();
 
@@ -383,7 +383,7 @@ namespace CustomTimer.Core
 
             if (TimerConfigValues.EnableTruckNotify)
             {
-                var timeText = TimerTextFormatter.FormatTime(newTime, showMilliseconds: false);
+                var timeText = TimerTextFormatter.FormatTime(newTime, withMilliseconds: false);
                 string message = $"[TIMER] Time: {timeText}";
                 SendTruckMessage(message);
             }

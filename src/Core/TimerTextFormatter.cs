@@ -10,7 +10,7 @@ namespace CustomTimer.Core;
 
 internal static class TimerTextFormatter
 {
-    public static string FormatTime(float time, bool showMilliseconds = true)
+    public static string FormatTime(float time, bool withMilliseconds = true)
     {
         // Negative input is shown as zero.
         time = Mathf.Max(0f, time);
@@ -19,7 +19,7 @@ internal static class TimerTextFormatter
         var minutes = Mathf.FloorToInt(time / 60f);
         var seconds = Mathf.FloorToInt(time % 60f);
 
-        if (!showMilliseconds) return $"{minutes:00}:{seconds:00}";
+        if (!withMilliseconds) return $"{minutes:00}:{seconds:00}";
 
         var ms = Mathf.FloorToInt(time * 1000f % 1000f);
         return $"{minutes:00}:{seconds:00}.{ms:000}";

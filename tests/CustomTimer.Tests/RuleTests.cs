@@ -66,9 +66,9 @@ namespace CustomTimer.Tests
         [InlineData(125.6789f, true, "02:05.678")]
         [InlineData(125.6789f, false, "02:05")]
         [InlineData(-3f, true, "00:00.000")]
-        public void ClockText(float seconds, bool showMilliseconds, string expected)
+        public void ClockText(float seconds, bool withMilliseconds, string expected)
         {
-            Assert.Equal(expected, TimerTextFormatter.FormatTime(seconds, showMilliseconds));
+            Assert.Equal(expected, TimerTextFormatter.FormatTime(seconds, withMilliseconds));
         }
 
         [Theory]
